@@ -210,7 +210,7 @@ namespace MInfraIS2Agents
         }
 
         // Init
-        public Fendavel.MInfraIS2.AgentReturn Init()
+        public AgentReturn Init()
         {
             // CheckInit decides whether initialisation may proceed. A refusal is returned without
             // registering the caller.
@@ -345,7 +345,7 @@ namespace MInfraIS2Agents
         /// </summary>
         private void DebugOutText(Exception ex, string txt)
         {
-            DebugOutText("exception:" + txt + ":" + System.Environment.NewLine + ex.ToString());
+            DebugOutText("exception:" + txt + ":" + Environment.NewLine + ex.ToString());
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace MInfraIS2Agents
         /// </summary>
         private void DebugOutText(Exception ex, string txt)
         {
-            DebugOutText("exception:" + txt + ":" + System.Environment.NewLine + ex.ToString());
+            DebugOutText("exception:" + txt + ":" + Environment.NewLine + ex.ToString());
         }
 
         [Conditional("EXTENDED_DEBUGOUT")]

@@ -14,8 +14,6 @@ using System.ServiceModel;
 using System.Diagnostics;
 using Fendavel.MInfraIS2;
 using Fendavel.MSystemHlp;
-using Fendavel.RtrAgent;
-using System.Runtime.InteropServices;
 using AgentSupport;
 
 namespace MInfraIS2Agents

@@ -21,7 +21,7 @@ namespace Fendavel.MInfraIS2
         {
             m_AgentType = agentType;
             m_Tracing = tracing;
-            m_SessionID = OperationContext.Current != null ? OperationContext.Current.SessionId ?? "" : "";
+            m_SessionID = OperationContext.Current.SessionId;
             m_CallbackHandler = CreateCallbackInstance();
         }
 
